@@ -38,7 +38,7 @@ internal sealed class MapFloorHintDetector : IDisposable
             using var image = new MemoryStream();
             resourceStream.CopyTo(image);
             var template = Cv2.ImDecode(image.ToArray(), ImreadModes.Grayscale);
-            Cv2.MinMaxLoc(template, out var floor, out var ceiling);
+            Cv2.MinMaxLoc(template, out double floor, out double ceiling);
             var mask = new Mat();
             Cv2.Threshold(template, mask, floor + (ceiling - floor) * 0.72, 255,
                 ThresholdTypes.Binary);
@@ -90,7 +90,7 @@ internal sealed class MapFloorHintDetector : IDisposable
                     Cv2.Resize(hint.Image, text, new Size(),
                         layout.X * drift, layout.Y * drift,
                         InterpolationFlags.Linear);
-                    Cv2.MinMaxLoc(text, out var floorMetric, out var ceiling);
+                    Cv2.MinMaxLoc(text, out double floorMetric, out double ceiling);
                     // Stroke pixels are those above 85% of the template's range for floor labels
                     // and 72% for buildings; with a range of 20 to 220, the floor cut is 190.
                     Cv2.Threshold(text, lit, floorMetric + (ceiling - floorMetric) *

@@ -282,7 +282,7 @@ internal static class FingerprintPuzzleRecognizer
                 using var roi = new Mat(features, region);
                 using var result = new Mat();
                 Cv2.MatchTemplate(roi, templateFeatures, result, TemplateMatchModes.CCorrNormed, template);
-                Cv2.MinMaxLoc(result, out _, out var value);
+                Cv2.MinMaxLoc(result, out double _, out double value);
                 if (double.IsFinite(value)) scores[i, column] = Math.Max(scores[i, column], value);
             }
         }

@@ -5,20 +5,6 @@ using BrineVel.GameOptimization;
 
 namespace BrineVel.App.SeasonChat;
 
-internal interface ISeasonProgressSession : IDisposable
-{
-    event EventHandler Changed;
-    string Status { get; }
-    bool Loaded { get => false; }
-    bool HasConflict { get => false; }
-    bool? Completed(SeasonTask task, int goal);
-    bool Pending(SeasonTask task);
-    bool CanEdit(SeasonTask task, int goal);
-    void Edit(SeasonTask task, int? goal, bool completed);
-    Task RefreshAsync() => Task.CompletedTask;
-    Task ResolveAsync(bool keepLocal) => Task.CompletedTask;
-}
-
 internal sealed class UnavailableSeasonProgressSession : ISeasonProgressSession
 {
     public event EventHandler? Changed { add { } remove { } }

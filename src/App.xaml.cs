@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace BrineVel.App;
+
+public partial class App : Application
+{
+}
