@@ -33,6 +33,29 @@ internal sealed class MinimapFloorProbe : IDisposable
     /// The current view comes first; the others keep catalog order because the sort is stable.
     /// </summary>
     private MapCatalogView[] Candidates(string currentId) => views.OrderByDescending(v => v.Id == currentId).ToArray();
+    /// <summary>
+    /// Each call before all views are prepared prepares one more and is not Ready. Then the view with
+    /// the most agreeing matches wins, the earlier candidate on a tie (so the current view keeps a
+    /// draw); ViewId is null below MinimapTracker.Agreement.
+    /// </summary>
+    internal MinimapFloorObservation Compare(Mat minimap350, string? currentId, CancellationToken token)
+    {
+        if (views.FirstOrDefault(v => !references.ContainsKey(v.Id)) is { } missing)
+        {
+            using var image = Cv2.ImRead(MapCatalog.LoadImage(directory, missing), ImreadModes.Color);
+            references[missing.Id] = new MinimapTracker(image, null);
+            return new(false, null, 0);
+        }
+        using var crop = MinimapTracker.CropFeatures(sift, minimap350);
+        (string? Id, int Matches) best = (null, 0);
+        foreach (var view in Candidates(currentId ?? ""))
+        {
+            token.ThrowIfCancellationRequested();
+            var matches = references[view.Id].Fit(crop).Matches;
+            if (matches > best.Matches) best = (view.Id, matches);
+        }
+        return new(true, best.Matches >= MinimapTracker.Agreement ? best.Id : null, best.Matches);
+    }
     public void Dispose()
     {
         foreach (var reference in references.Values) reference.Dispose();
