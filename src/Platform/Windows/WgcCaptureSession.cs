@@ -59,8 +59,9 @@ internal sealed class WgcCaptureSession : IDisposable
     }
 
     /// <summary>
-    /// Asks once for capture without the yellow border where the system offers it (Windows 11);
-    /// sessions started after an allowed answer go borderless. Elsewhere it does nothing.
+    /// Asks for capture without the yellow border where the system offers it (Windows 11); once
+    /// allowed, it asks no more and the sessions started afterwards go borderless. Elsewhere it
+    /// does nothing.
     /// </summary>
     internal static async Task RequestBorderlessCaptureAccessAsync(CancellationToken cancellation)
     {
