@@ -144,7 +144,9 @@ internal sealed class OnlineSeasonProgressSession : ISeasonProgressSession
                 bool validResponse = _state.ValidateResult(result);
                 // An invalid reply drops the head write from the saved outbox before it is
                 // applied, then server progress is reloaded.
-                if (!validResponse) Persist(_state.Pending.Skip(1));
+                // Mended: an accepted reply drops it too. Left in the outbox, it was sent again by the
+                // next session, whose replayed first answer showed stale progress as synced.
+                if (!validResponse || result.Accepted) Persist(_state.Pending.Skip(1));
                 _state.ApplyResult(result);
                 if (!validResponse) await LoadAsync(deadline.Token);
             }
