@@ -9,7 +9,7 @@ internal enum MapCapturePurpose { Minimap }
 /// One holder's use of a window capture. The capture fills Frames, Statistics, Geometry and Page;
 /// Dispose releases the capture, then the frame still held.
 /// </summary>
-internal sealed class MapCaptureLease(Action release) : IDisposable
+internal sealed class MapCaptureLease(Action<MapCaptureLease> release) : IDisposable
 {
     internal MapCaptureFrames Frames { get; } = new();
     internal MapCaptureStatistics Statistics { get; } = new();
@@ -18,7 +18,7 @@ internal sealed class MapCaptureLease(Action release) : IDisposable
 
     public void Dispose()
     {
-        release();
+        release(this);
         Frames.Clear();
     }
 }
