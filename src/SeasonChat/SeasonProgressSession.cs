@@ -142,9 +142,9 @@ internal sealed class OnlineSeasonProgressSession : ISeasonProgressSession
                 SeasonProgressResult result = await _account.WriteSeasonProgressAsync(_userId, write, deadline.Token);
                 if (!Current) return;
                 bool validResponse = _state.ValidateResult(result);
-                // An invalid reply drops the head write from the saved outbox before it is
-                // applied, then server progress is reloaded.
-                if (!validResponse) Persist(_state.Pending.Skip(1));
+                // An accepted or invalid reply drops the head write from the saved outbox before it
+                // is applied; after an invalid one server progress is reloaded.
+                if (!validResponse || result.Accepted) Persist(_state.Pending.Skip(1));
                 _state.ApplyResult(result);
                 if (!validResponse) await LoadAsync(deadline.Token);
             }
