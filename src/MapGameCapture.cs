@@ -20,7 +20,7 @@ internal static class MapGameCapture
         lock (gate)
         {
             if (!captures.TryGetValue(window, out var shared)) captures[window] = shared = new SharedCapture(window);
-            return shared.Add(purpose);
+            return shared.Add();
         }
     }
 
@@ -42,9 +42,9 @@ internal static class MapGameCapture
             catch { reader.Dispose(); throw; }
         }
 
-        internal MapCaptureLease Add(MapCapturePurpose purpose)
+        internal MapCaptureLease Add()
         {
-            var lease = new MapCaptureLease(purpose, Release);
+            var lease = new MapCaptureLease(Release);
             lock (sync) { leases = [.. leases, lease]; lease.Statistics.TargetClosed = closed; }
             return lease;
         }
@@ -62,8 +62,8 @@ internal static class MapGameCapture
                 foreach (var lease in leases)
                 {
                     if (lease.Geometry?.Revision != frame.CaptureGeometryRevision)
-                        lease.Geometry = new(frame.CaptureGeometryRevision, frame.Width, frame.Height);
-                    lease.Frames.Offer(frame.Retain());
+                        lease.Geometry = new(frame.CaptureGeometryRevision);
+                    lease.Frames.Publish(frame.Retain());
                 }
                 if (!reading.IsCompleted || frame.Timestamp < nextRead) return;
                 nextRead = frame.Timestamp.AddMilliseconds(300);
@@ -89,22 +89,20 @@ internal static class MapGameCapture
         }
 
         /// <summary>
-        /// The capture is disposed outside sync: its Dispose waits for a frame in Offer. The reader
-        /// is disposed once a running read ends.
+        /// A capture once stopped stays stopped. The capture is disposed outside sync: its Dispose
+        /// waits for a frame in Offer. The reader is disposed once a running read ends.
         /// </summary>
         private void Release(MapCaptureLease lease)
         {
             lock (gate)
             {
-                bool last;
                 lock (sync)
                 {
+                    if (stopped) return;
                     leases = leases.Where(l => l != lease).ToArray();
-                    stopped = last = leases.Length == 0;
+                    stopped = leases.Length == 0;
                 }
-                // A frame offered after the lease cleared its slot and before it left the list.
-                lease.Frames.Clear();
-                if (!last) return;
+                if (!stopped) return;
                 captures.Remove(window);
                 session.Dispose();
                 reading.ContinueWith(_ => reader.Dispose(), TaskScheduler.Default);
