@@ -96,9 +96,9 @@ internal sealed class WgcCaptureSession : IDisposable
             if (disposed) return;
             using var frame = sender.TryGetNextFrame();
             if (frame == null) return;
+            if (frame.ContentSize.Width <= 0 || frame.ContentSize.Height <= 0) return;
             // A frame of a new size is dropped: the pool is remade at that size and the next frame
             // carries the new revision.
-            if (frame.ContentSize.Width <= 0 || frame.ContentSize.Height <= 0) return;
             if (frame.ContentSize.Width != size.Width || frame.ContentSize.Height != size.Height)
             {
                 size = frame.ContentSize; revision++;
@@ -109,8 +109,7 @@ internal sealed class WgcCaptureSession : IDisposable
                 .AsTask().GetAwaiter().GetResult();
             int stride = bitmap.PixelWidth * 4, length = stride * bitmap.PixelHeight;
             var pooled = ArrayPool<byte>.Shared.Rent(length);
-            try { bitmap.CopyToBuffer(pooled.AsBuffer(0, length)); }
-            catch { ArrayPool<byte>.Shared.Return(pooled); throw; }
+            bitmap.CopyToBuffer(pooled.AsBuffer(0, length));
             frameArrived(new CapturedFrame(pooled, bitmap.PixelWidth, bitmap.PixelHeight, stride,
                 NativeMethods.WindowBounds(window), (int)NativeMethods.GetDpiForWindow(window), revision, DateTimeOffset.UtcNow));
         }
