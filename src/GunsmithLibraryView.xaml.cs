@@ -306,6 +306,7 @@ public partial class GunsmithLibraryView : UserControl
             GunsmithCatalog.WriteAtomic(favoritesPath, JsonSerializer.SerializeToUtf8Bytes(next));
             favorites.Clear(); favorites.UnionWith(next);
             RefreshChips();
+            FavoriteButton.Content = favorites.Contains(plan.Id) ? "★ 已收藏" : "☆ 收藏";
             StatusText.Text = favorites.Contains(plan.Id) ? "已收藏方案。" : "已取消收藏。";
         }
         catch (Exception ex) when (IsDataError(ex))

@@ -110,11 +110,35 @@ public partial class MainWindow : Window
         if (maps is null || SelectedView is not { } view) return;
         minimap.ConfigureAutomaticFloor(MapDirectory, maps, view, AutomaticFloor.IsChecked == true);
         pageTimer.Start();
-        await minimap.StartAsync(MapDirectory, view, view.Points);
+        await minimap.StartAsync(MapDirectory, view, CheckedPoints(view));
+    }
+
+    /// <summary>
+    /// The chosen view's points whose category is checked in 共用物资筛选.
+    /// </summary>
+    private MapCatalogPoint[] CheckedPoints(MapCatalogView view)
+    {
+        var categories = LootCategories.Children.OfType<CheckBox>()
+            .Where(box => box.IsChecked == true).Select(box => (string)box.Content).ToHashSet();
+        return view.Points.Where(point => categories.Contains(point.Category)).ToArray();
     }
 
     private async void View_Changed(object sender, SelectionChangedEventArgs e)
     {
+        // One box a loot category of the chosen view, checked unless unchecked on the last view; a
+        // change while running updates the points.
+        var cleared = LootCategories.Children.OfType<CheckBox>()
+            .Where(box => box.IsChecked != true).Select(box => (string)box.Content).ToHashSet();
+        LootCategories.Children.Clear();
+        foreach (var category in SelectedView?.Points.Select(point => point.Category).Distinct() ?? [])
+        {
+            var box = new CheckBox { Content = category, IsChecked = !cleared.Contains(category), Margin = new Thickness(0, 2, 12, 2) };
+            box.Click += (_, _) =>
+            {
+                if (minimap.ActiveViewId is not null && SelectedView is { } chosen) minimap.UpdatePoints(CheckedPoints(chosen));
+            };
+            LootCategories.Children.Add(box);
+        }
         // A running session follows the chosen view.
         if (minimap.ActiveViewId is { } active && SelectedView is { } view && view.Id != active) await StartMinimap();
     }
@@ -136,6 +160,8 @@ public partial class MainWindow : Window
     /// </summary>
     private void FollowBigMapFloor()
     {
+        // The page is captured only while the session has an active view.
+        if (minimap.ActiveViewId is null) { pageTimer.Stop(); page?.Dispose(); page = null; return; }
         if (page is { Statistics.TargetClosed: true }) { page.Dispose(); page = null; }
         try
         {

@@ -16,7 +16,8 @@ internal sealed class MapPageReader : IDisposable
     internal MapPage Read(CapturedFrame frame)
     {
         using var mapped = new CapturedFrameMat(frame.Retain());
-        bool bigMap = footer.Detect(frame);
+        // The three best templates first (bounded calls never probe them), then the round robin.
+        bool bigMap = footer.Detect(frame, 3) || footer.Detect(frame);
         MapFloorHint? hint = null;
         if (bigMap)
         {

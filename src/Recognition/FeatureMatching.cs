@@ -29,7 +29,9 @@ internal sealed class FeatureMatcher : IDisposable
     private readonly FlannBasedMatcher matcher = new();
     internal FeatureMatcher(Features reference)
     {
-        points = reference.Points; matcher.Add([reference.Descriptors]); matcher.Train();
+        points = reference.Points;
+        // A reference without features (a blank image) trains nothing and matches nothing.
+        if (points.Length > 0) { matcher.Add([reference.Descriptors]); matcher.Train(); }
     }
     /// <summary>
     /// The transform as [a, b, tx, c, d, ty] (x' = a x + b y + tx, y' = c x + d y + ty) and the
@@ -37,7 +39,7 @@ internal sealed class FeatureMatcher : IDisposable
     /// </summary>
     internal (double[]? Transform, int Agreeing) Fit(Features query)
     {
-        if (query.Points.Length < 2) return (null, 0);
+        if (query.Points.Length < 2 || points.Length == 0) return (null, 0);
         var pairs = matcher.KnnMatch(query.Descriptors, 2).Where(m => m.Length == 2 && m[0].Distance < .75 * m[1].Distance).ToArray();
         if (pairs.Length < 2) return (null, 0);
         using var from = Mat.FromArray(pairs.Select(m => points[m[0].TrainIdx]));
