@@ -13,9 +13,7 @@ public class MapPageReaderTests
     public void ReadsTheBigMapTheHudAnchorOrNeither()
     {
         using var plain = Drawn.Noise(2560, 1440);
-        using var bigMap = plain.Clone();
-        using var footer = Drawn.Embedded("MapFooter1440Reference");
-        Drawn.Paste(bigMap, footer, 2560 - footer.Width - 60, 1440 - footer.Height - 40);
+        using var bigMap = BigMap(plain);
         using var hud = plain.Clone();
         using var plate = Drawn.Embedded("MinimapHudReference");
         Drawn.Paste(hud, plate, 60, 1440 - plate.Height - 40);
@@ -31,14 +29,20 @@ public class MapPageReaderTests
     public void SeesAReopenedBigMapWithinAFewReads()
     {
         using var plain = Drawn.Noise(2560, 1440);
-        using var bigMap = plain.Clone();
-        using var footer = Drawn.Embedded("MapFooter1440Reference");
-        Drawn.Paste(bigMap, footer, 2560 - footer.Width - 60, 1440 - footer.Height - 40);
+        using var bigMap = BigMap(plain);
         using var reader = new MapPageReader();
         Assert.Contains(true, Enumerable.Range(0, 8).Select(_ => Read(reader, bigMap).Item1));
         // While the big map is closed, the round robin walks on past the template that found it.
         Assert.DoesNotContain(true, Enumerable.Range(0, 20).Select(_ => Read(reader, plain).Item1));
         Assert.Contains(true, Enumerable.Range(0, 2).Select(_ => Read(reader, bigMap).Item1));
+    }
+
+    private static Mat BigMap(Mat plain)
+    {
+        var bigMap = plain.Clone();
+        using var footer = Drawn.Embedded("MapFooter1440Reference");
+        Drawn.Paste(bigMap, footer, 2560 - footer.Width - 60, 1440 - footer.Height - 40);
+        return bigMap;
     }
 
     private static (bool, MinimapHudAnchor) Read(MapPageReader reader, Mat gray)
