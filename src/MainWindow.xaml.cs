@@ -64,7 +64,7 @@ public partial class MainWindow : Window
         Closed += (_, _) =>
         {
             UnregisterHotKey(new WindowInteropHelper(this).Handle, HotkeyId);
-            pageTimer.Stop(); page?.Dispose();
+            StopPageCapture();
             minimap.Dispose(); season.Dispose(); chat.Dispose(); account.Dispose();
         };
     }
@@ -102,6 +102,11 @@ public partial class MainWindow : Window
     private void MinimapStop_Click(object sender, RoutedEventArgs e)
     {
         minimap.Stop();
+        StopPageCapture();
+    }
+
+    private void StopPageCapture()
+    {
         pageTimer.Stop(); page?.Dispose(); page = null;
     }
 
@@ -161,7 +166,7 @@ public partial class MainWindow : Window
     private void FollowBigMapFloor()
     {
         // The page is captured only while the session has an active view.
-        if (minimap.ActiveViewId is null) { pageTimer.Stop(); page?.Dispose(); page = null; return; }
+        if (minimap.ActiveViewId is null) { StopPageCapture(); return; }
         if (page is { Statistics.TargetClosed: true }) { page.Dispose(); page = null; }
         try
         {
