@@ -262,7 +262,7 @@ internal sealed class MinimapSession:IDisposable
             // A change in window bounds, DPI or capture geometry makes earlier tracking invalid.
             // The identity is rebuilt with the new generation so frames can be matched against it.
             if(identity.Bounds!=snapshot.PhysicalBounds||identity.Dpi!=snapshot.Dpi
-                ||identity.GeometryRevision!=capture.Geometry?.Revision)
+                ||identity.GeometryRevision!=(capture.Geometry?.Revision??-1))
             {
                 Invalidate();
                 identity=new MapTracking.MapCaptureIdentity(generation,snapshot.PhysicalBounds,snapshot.Dpi,
