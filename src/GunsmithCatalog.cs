@@ -21,7 +21,7 @@ internal sealed record GunsmithCatalog(int Revision, DateOnly CatalogDate, Gunsm
     /// Returns the catalog with the bytes read. A field the view reads that is missing, or a plan id
     /// used twice, is refused with a message in Chinese.
     /// </summary>
-    internal static (GunsmithCatalog, byte[]) Read(string path)
+    internal static (GunsmithCatalog Catalog, byte[] Bytes) Read(string path)
     {
         var bytes = File.ReadAllBytes(path);
         var catalog = JsonSerializer.Deserialize<GunsmithCatalog>(bytes, Options)

@@ -45,7 +45,7 @@ public partial class GunsmithLibraryView : UserControl
     {
         try
         {
-            if (File.Exists(bundledPath)) catalog = GunsmithCatalog.Read(bundledPath).Item1;
+            if (File.Exists(bundledPath)) catalog = GunsmithCatalog.Read(bundledPath).Catalog;
         }
         catch (Exception ex) when (IsDataError(ex))
         {
@@ -56,7 +56,7 @@ public partial class GunsmithLibraryView : UserControl
         {
             if (File.Exists(localPath))
             {
-                var local = GunsmithCatalog.Read(localPath).Item1;
+                var local = GunsmithCatalog.Read(localPath).Catalog;
                 // On an equal revision the local copy wins over the bundled one.
                 if (catalog is null || local.Revision >= catalog.Revision) catalog = local;
             }

@@ -117,7 +117,7 @@ internal static class FingerprintPuzzleRecognizer
     /// </summary>
     private static (int Edge, double Score) FindVerticalEdge(Mat sum, int center, int y, int side)
     {
-        var best = (center, 0d);
+        var best = (Edge: center, Score: 0d);
         var search = Math.Max(6, (int)(side * .038));
         var top = y + 6;
         var bottom = y + side - 6;
@@ -128,7 +128,7 @@ internal static class FingerprintPuzzleRecognizer
             var score = (double)(sum.At<int>(bottom, x + 1) - sum.At<int>(top, x + 1) -
                                  sum.At<int>(bottom, x) + sum.At<int>(top, x)) / (bottom - top) -
                         Math.Abs(x - center) * .002;
-            if (score > best.Item2) best = (x, score);
+            if (score > best.Score) best = (x, score);
         }
         return best;
     }

@@ -326,7 +326,7 @@ internal sealed class MinimapSession:IDisposable
                     Interlocked.Increment(ref trackerRuns);
                     // Tracker time is in seconds. Example: 1500 ms gives 1.5.
                     var result=engine.Process(resized,at.ToUnixTimeMilliseconds()/1000.0);
-                    return (result,Projection.Project(selection,result.Pose));
+                    return (result,markers:Projection.Project(selection,result.Pose));
                 }).ContinueWith(task=>dispatcher.InvokeAsync(()=>
                 {
                     // An Invalidate during the background work bumps generation, so this result
@@ -376,7 +376,7 @@ internal sealed class MinimapSession:IDisposable
                             ["stage"]="minimap_tracking",
                             ["view_id"]=ActiveViewId,
                             ["state"]=task.Result.result.State,
-                            ["markers"]=task.Result.Item2.Length,
+                            ["markers"]=task.Result.markers.Length,
                             ["placed_points"]=points.Length,
                             ["automatic_floor_enabled"]=floorProbe!=null,
                             ["floor_confirmed"]=floorVotes.Confirmed(ActiveViewId,DateTimeOffset.UtcNow),
@@ -390,11 +390,11 @@ internal sealed class MinimapSession:IDisposable
                         Report("等待小地图可靠定位，点位已隐藏。");
                         return;
                     }
-                    overlay.Present(next.Bounds,width,height,crop.Value,task.Result.Item2);
+                    overlay.Present(next.Bounds,width,height,crop.Value,task.Result.markers);
                     lastPresented=at;
                     var detail=floorProbe!=null&&!floorVotes.Confirmed(ActiveViewId,DateTimeOffset.UtcNow)?
                         "按所选楼层定位（楼层未自动确认）":"小地图已对齐";
-                    Report(task.Result.Item2.Length>0?$"{detail} · {task.Result.Item2.Length} 组标记":detail+"，附近无符合当前筛选的点位。");
+                    Report(task.Result.markers.Length>0?$"{detail} · {task.Result.markers.Length} 组标记":detail+"，附近无符合当前筛选的点位。");
                 }).Task).Unwrap();
             }
         }

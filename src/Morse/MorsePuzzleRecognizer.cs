@@ -58,7 +58,7 @@ internal static class MorsePuzzleRecognizer
             var d1 = ReadGroup(index, first.X, first.Y, pitch, .28);
             // Pitch is re-measured across the first group's five symbols (four gaps); a pitch
             // under 8 px is rejected.
-            if (d1 is null || (pitch = (d1.Value.Item2.X - first.X) / 4) < 8) continue;
+            if (d1 is null || (pitch = (d1.Value.Last.X - first.X) / 4) < 8) continue;
             // Later groups start further from the anchor, so their horizontal tolerance widens to
             // absorb accumulated pitch error.
             var d2 = ReadGroup(index, first.X + 7.15 * pitch, first.Y, pitch, .42);
@@ -66,7 +66,7 @@ internal static class MorsePuzzleRecognizer
             if (d2 is null || d3 is null || !indexes.Any(clues => HasClueTable(clues, first, pitch))) continue;
             // X is midway between the first symbol and the last symbol of the third group; Y is
             // 1.25 pitches below the row.
-            yield return new(string.Concat(d1.Value.Item1, d2.Value.Item1, d3.Value.Item1), (first.X + d3.Value.Item2.X) / 2, first.Y + pitch * 1.25, pitch);
+            yield return new(string.Concat(d1.Value.Digit, d2.Value.Digit, d3.Value.Digit), (first.X + d3.Value.Last.X) / 2, first.Y + pitch * 1.25, pitch);
         }
     }
 
@@ -78,14 +78,14 @@ internal static class MorsePuzzleRecognizer
             // Clue rows sit 4.3 + 1.93·i pitches below the answer row; the left column should read
             // 1,3,5,7,9 and the right column 2,4,6,8,0.
             double y = first.Y + (4.3 + 1.93 * i) * pitch;
-            if (ReadGroup(index, first.X + .15 * pitch, y, 1.25 * pitch, .42)?.Item1 == 2 * i + 1) left++;
-            if (ReadGroup(index, first.X + 11.13 * pitch, y, 1.25 * pitch, .42)?.Item1 == (2 * i + 2) % 10) right++;
+            if (ReadGroup(index, first.X + .15 * pitch, y, 1.25 * pitch, .42)?.Digit == 2 * i + 1) left++;
+            if (ReadGroup(index, first.X + 11.13 * pitch, y, 1.25 * pitch, .42)?.Digit == (2 * i + 2) % 10) right++;
         }
         // Needs at least two hits in each column and six of the ten overall.
         return left >= 2 && right >= 2 && left + right >= 6;
     }
 
-    private static (int, Glyph)? ReadGroup(GlyphIndex index, double x, double y, double pitch, double tolerance)
+    private static (int Digit, Glyph Last)? ReadGroup(GlyphIndex index, double x, double y, double pitch, double tolerance)
     {
         Span<char> symbols = stackalloc char[5];
         Glyph previous = default;

@@ -11,7 +11,7 @@ public class GunsmithCatalogTests
     [Fact]
     public void ImportedCatalogIsSavedIntoNewFolderAndReadsBack()
     {
-        var bundled = GunsmithCatalog.Read(Path.Combine(AppContext.BaseDirectory, "gunsmith-data", "catalog.json")).Item1;
+        var bundled = GunsmithCatalog.Read(Path.Combine(AppContext.BaseDirectory, "gunsmith-data", "catalog.json")).Catalog;
         Assert.Contains(new GunsmithWeapon("M4A1突击步枪", "突击步枪"), bundled.WeaponRoster);
 
         var root = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));

@@ -31,10 +31,10 @@ public class MapPageReaderTests
         using var plain = Drawn.Noise(2560, 1440);
         using var bigMap = BigMap(plain);
         using var reader = new MapPageReader();
-        Assert.Contains(true, Enumerable.Range(0, 8).Select(_ => Read(reader, bigMap).Item1));
+        Assert.Contains(true, Enumerable.Range(0, 8).Select(_ => Read(reader, bigMap).BigMap));
         // While the big map is closed, the round robin walks on past the template that found it.
-        Assert.DoesNotContain(true, Enumerable.Range(0, 20).Select(_ => Read(reader, plain).Item1));
-        Assert.Contains(true, Enumerable.Range(0, 2).Select(_ => Read(reader, bigMap).Item1));
+        Assert.DoesNotContain(true, Enumerable.Range(0, 20).Select(_ => Read(reader, plain).BigMap));
+        Assert.Contains(true, Enumerable.Range(0, 2).Select(_ => Read(reader, bigMap).BigMap));
     }
 
     private static Mat BigMap(Mat plain)
@@ -45,7 +45,7 @@ public class MapPageReaderTests
         return bigMap;
     }
 
-    private static (bool, MinimapHudAnchor) Read(MapPageReader reader, Mat gray)
+    private static (bool BigMap, MinimapHudAnchor Anchor) Read(MapPageReader reader, Mat gray)
     {
         using var frame = Frame(gray);
         var page = reader.Read(frame);
