@@ -15,7 +15,7 @@ internal static class MorsePuzzleRecognizer
         if (image.Channels() == 1) image.CopyTo(gray); else Cv2.CvtColor(image, gray, image.Channels() == 4 ? ColorConversionCodes.BGRA2GRAY : ColorConversionCodes.BGR2GRAY);
         using var resized = new Mat();
         // Caps the working width at 1280 px and never upscales; a 2560 px capture gives scale 0.5,
-        // and line 42 divides by it to return to capture coordinates.
+        // and the answer is divided by it to return to capture coordinates.
         double scale = Math.Min(1, 1280.0 / gray.Width);
         if (scale < 1) Cv2.Resize(gray, resized, new(), scale, scale, InterpolationFlags.Area);
         var working = scale < 1 ? resized : gray;
@@ -150,6 +150,6 @@ internal static class MorsePuzzleRecognizer
         /// Floor keeps negative coordinates in their own bucket instead of merging them into cell
         /// 0.
         /// </summary>
-        private static int Cell(double value) => (int)Math.Floor(value / 12);
+        private static int Cell(double value) => (int)Math.Floor(value / CellSize);
     }
 }
