@@ -162,13 +162,13 @@ public partial class GunsmithLibraryView : UserControl
                 RefreshChips();
             });
         // Distinct prevents duplicate chips when the roster lists a name twice.
-        var services = CategoryWeapons().Select(item => item.Name)
+        var weaponNames = CategoryWeapons().Select(item => item.Name)
             .Distinct(StringComparer.Ordinal).ToArray();
         // The current weapon is kept only while it is still offered. Otherwise it falls back to
         // the first weapon, or to all weapons.
-        if (weapon != AllWeapons && !services.Contains(weapon, StringComparer.Ordinal))
-            weapon = services.FirstOrDefault() ?? AllWeapons;
-        FillChips(WeaponChips, new[] { AllWeapons }.Concat(services),
+        if (weapon != AllWeapons && !weaponNames.Contains(weapon, StringComparer.Ordinal))
+            weapon = weaponNames.FirstOrDefault() ?? AllWeapons;
+        FillChips(WeaponChips, new[] { AllWeapons }.Concat(weaponNames),
             weapon, "GunsmithWeapon", value => { weapon = value; RefreshList(); });
         RefreshList();
     }

@@ -71,8 +71,8 @@ internal sealed class MapFooterDetector : IDisposable
         // This gives 63 scales from 0.5 to 3.6 in steps of 0.05, sorted by distance from 1.0.
         // Equal indices give identical doubles in every family, which the exact scale equality in
         // MatchActionRows relies on.
-        var withoutPosition = Enumerable.Range(10, 63).Select(i => i * 0.05).OrderBy(s => Math.Abs(s - 1));
-        foreach (var scale in withoutPosition)
+        var scales = Enumerable.Range(10, 63).Select(i => i * 0.05).OrderBy(s => Math.Abs(s - 1));
+        foreach (var scale in scales)
             templates.Add(CreateHint(reference, new MapHudScale(scale, scale)));
     }
 
@@ -229,10 +229,10 @@ internal sealed class MapFooterDetector : IDisposable
             // With maximumTemplates 3, searchOrder is probed from the start and the cursor is left
             // alone. Other calls continue round-robin from searchCursor, and bounded ones never
             // land on the first three entries.
-            var minute = maximumTemplates == 3;
-            if (!minute && maximumTemplates != int.MaxValue && searchCursor < 3) searchCursor = 3;
-            var hint = searchOrder[minute ? probe : searchCursor];
-            if (!minute) searchCursor = (searchCursor + 1) % searchOrder.Length;
+            var fromStart = maximumTemplates == 3;
+            if (!fromStart && maximumTemplates != int.MaxValue && searchCursor < 3) searchCursor = 3;
+            var hint = searchOrder[fromStart ? probe : searchCursor];
+            if (!fromStart) searchCursor = (searchCursor + 1) % searchOrder.Length;
             if (Match(region, hint, new Rect(0, 0, region.Width, region.Height), out var at))
             {
                 previous = hint;

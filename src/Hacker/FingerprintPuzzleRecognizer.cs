@@ -51,9 +51,9 @@ internal static class FingerprintPuzzleRecognizer
         Cv2.ConvertScaleAbs(gradient, magnitude);
         Cv2.Threshold(magnitude, edges, 10, 255, ThresholdTypes.Binary);
         using var joinX = Cv2.GetStructuringElement(MorphShapes.Rect, new Size(9, 1));
-        using var joinY = Cv2.GetStructuringElement(MorphShapes.Rect, new Size(35, 1));
+        using var dropShort = Cv2.GetStructuringElement(MorphShapes.Rect, new Size(35, 1));
         Cv2.MorphologyEx(edges, edges, MorphTypes.Close, joinX);
-        Cv2.MorphologyEx(edges, edges, MorphTypes.Open, joinY);
+        Cv2.MorphologyEx(edges, edges, MorphTypes.Open, dropShort);
         Cv2.FindContours(edges, out var contours, out _, RetrievalModes.List,
             ContourApproximationModes.ApproxSimple);
         // Keeps thin lines 13-50% of the image width, at most 12 px high, as candidate top and
@@ -197,9 +197,9 @@ internal static class FingerprintPuzzleRecognizer
         var radius = (int)(side * .062);
         var region = new Rect((int)centreX - radius, (int)centreY - radius, 2 * radius, 2 * radius);
         using var probe = new Mat(gray, region);
-        using var checkMask = new Mat();
-        Cv2.Threshold(probe, checkMask, 157, byte.MaxValue, ThresholdTypes.Binary);
-        Cv2.FindContours(checkMask, out var rings, out _, RetrievalModes.External, ContourApproximationModes.ApproxSimple);
+        using var ringMask = new Mat();
+        Cv2.Threshold(probe, ringMask, 157, byte.MaxValue, ThresholdTypes.Binary);
+        Cv2.FindContours(ringMask, out var rings, out _, RetrievalModes.External, ContourApproximationModes.ApproxSimple);
         var expected = markerSize * side;
         foreach (var ring in rings.Select(Cv2.BoundingRect).OrderByDescending(rect => rect.Height))
         {

@@ -104,9 +104,9 @@ internal sealed class MinimapHudDetector : IDisposable
         var clip = new Rect((int)Math.Round(90 * scale), image.Height - (int)Math.Round(72 * scale),
             (int)Math.Round(220 * scale), (int)Math.Round(60 * scale));
         using var native = new Mat(image, clip);
-        using var samePlate = MinimapTracker.Gray(native);
+        using var nativeGray = MinimapTracker.Gray(native);
         using var gray = new Mat();
-        Cv2.Resize(samePlate, gray, new Size(220, 60), 0, 0, InterpolationFlags.Area);
+        Cv2.Resize(nativeGray, gray, new Size(220, 60), 0, 0, InterpolationFlags.Area);
         Cv2.GaussianBlur(gray, gray, new Size(3, 3), 0.5);
         using var contrast = LocalContrast(gray);
         teamVoiceContrast ??= VoiceContrastTemplate(TeamVoice);
